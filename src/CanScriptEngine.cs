@@ -21,10 +21,9 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
         E_TxtFileForMAT_NotFound,
         E_TxtFileForMAT_Invalid,
         E_LogFile_InvalidFormat,
-        E_RTTVersion_NotSupported
+        E_RTTVersion_NotSupported,
+        E_TrcFile_ParseStarted
     }
-
-    public delegate void DataReceivedHandler(object sender, DataReceivedEventArgs e);
 
     //////////////////////////////////////////////////////////////////////////////////////////
     /// This class holds all necessary data for onSequenceStatusChanged event.
