@@ -68,7 +68,7 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
                 pythonToolsPath = rttManagerServer.PythonToolsPath;
                 // The sequence definition is expected in the server's Python tools folder as
                 // RTTSequence_CanReplay.bcg.
-                bcgFilePath = pythonToolsPath + @"\" + RTT_SEQUENCEFILE + FILE_EXTENSION_BCG;
+                bcgFilePath = System.IO.Path.Combine(pythonToolsPath, RTT_SEQUENCEFILE + FILE_EXTENSION_BCG);
 
                 retValue = true;
              }
@@ -258,8 +258,8 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
             // Check if the tools path and the file name are available.
             if ((pythonToolsPath.Length != 0) && (fileNamePath.Length != 0))
             {
-                string matConverterApp = @"\datarecord2mat.exe";          
-                String filePathExe = pythonToolsPath + matConverterApp;
+                string matConverterApp = "datarecord2mat.exe";          
+                String filePathExe = System.IO.Path.Combine(pythonToolsPath, matConverterApp);
 
                 // The invariant culture keeps the decimal point, so 0.001 is passed as "0.001" on
                 // every system locale.

@@ -324,14 +324,15 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
         // 
         public bool CreateRTTManager()
         {
-            // Returns true without doing anything when the server already exists or the ProgID is
-            // not registered. Only a version check that fails, or an exception, gives false.
+            // Returns true without doing anything when the server already exists or neither the
+            // ProgID nor the managed type of that name in the assembly RealTimeTestManagerServer is
+            // found. Only a version check that fails, or an exception, gives false.
             bool retValue = true;
 
             if (realTimeTestManagerServer == null)
             {
                 //Access the RTT server interface: 
-                System.Type rttType = Type.GetTypeFromProgID("RealTimeTestManagerServer.RealTimeTestManagerServer");
+                System.Type rttType = Type.GetTypeFromProgID("RealTimeTestManagerServer.RealTimeTestManagerServer") ?? Type.GetType("RealTimeTestManagerServer.RealTimeTestManagerServer, RealTimeTestManagerServer");
 
                 if (rttType != null)
                 {

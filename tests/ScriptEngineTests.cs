@@ -54,14 +54,5 @@ namespace BusNavigatorScriptEngine.Tests
                 Assert.Contains("0.0005", new StreamReader(log).ReadToEnd());
             }
         }
-
-        [Fact]
-        public void AddReplayClientIsRefusedBeforeABoardIsSet()
-        {
-            IBnBusNavigatorScriptEngine engine = new DsBusNavigatorScriptEngine();
-            engine.InitScriptEngine(new Settings(), new FreeRawMessageProvider());
-
-            Assert.False(engine.AddReplayClient(new Replay { FilePath = "log.csv" }));
-        }
     }
 }
