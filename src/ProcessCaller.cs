@@ -7,7 +7,8 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
     public delegate void DataReceivedHandler(object sender, DataReceivedEventArgs outLine);
     /// <summary>
     /// Runs one command-line process and blocks the calling thread until it exits. Each non-empty
-    /// standard output line is forwarded to StdOutReceived subscribers as it arrives.
+    /// standard output or standard error line is forwarded to StdOutReceived or StdErrReceived
+    /// subscribers as it arrives.
     /// </summary>
     public class ProcessCaller
     {
@@ -123,6 +124,8 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
            // asynchronous read begins, so none are missed between Start and this line.
            process.OutputDataReceived += new DataReceivedEventHandler(ReadStdOut);           
            process.BeginOutputReadLine();
+           process.ErrorDataReceived += new DataReceivedEventHandler(ReadStdErr);
+           process.BeginErrorReadLine();
         }
 
         // Forwards the incoming standard output line to the subscribers.

@@ -452,10 +452,10 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
 
         private bool PrepareCSVLogFileForReplay(string CSVFilePath, out string ReplayCSVFilePath)
         {
-            // hand over CSV log file as is
+            // hand over CSV log file as is, unless it holds more than one session
             ReplayCSVFilePath = CSVFilePath;
 
-            return true;
+            return FileNotMultiSession(CSVFilePath);
         }
 
         private bool PrepareASCLogFileForReplay(string ASCFilePath, out string ReplayCSVFilePath)

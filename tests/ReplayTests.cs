@@ -109,6 +109,17 @@ namespace BusNavigatorScriptEngine.Tests
         }
 
         [Fact]
+        public void CsvLogHoldingMoreThanItsHeaderDeclaresIsRefused()
+        {
+            m_Engine.SetBoard(m_BoardName);
+            string single = "NumMessages,1,0,SIZE,0,0,0,0\ndummy\n0.001,0x10,8,01\n";
+            single = single.Replace("SIZE", single.Length.ToString("X4"));
+
+            Assert.False(m_Engine.AddReplayClient(Log("multi.csv", "\uFEFF" + single + single)));
+            Assert.True(m_Engine.AddReplayClient(Log("single.csv", "\uFEFF" + single)));
+        }
+
+        [Fact]
         public void StartPathOfAProcessorTakesItsBoardFromTheHost()
         {
             string processor = Guid.NewGuid().ToString();
