@@ -5,6 +5,7 @@ using RealTimeTestManagerServer;
 using torneTec.BusNavigator.BusNavigatorScriptEngine;
 using torneTec.BusNavigator.Internal;
 using torneTec.RealTimeTesting.CmnDsRTTMServerInterfacesLib;
+using Example;
 using Xunit;
 
 namespace BusNavigatorScriptEngine.Tests

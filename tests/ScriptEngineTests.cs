@@ -2,6 +2,7 @@ using System.IO;
 using torneTec.BusNavigator.BusNavigatorScriptEngine;
 using torneTec.BusNavigator.BusScriptGeneratorInterfaces;
 using torneTec.BusNavigator.Internal;
+using Example;
 using Xunit;
 
 namespace BusNavigatorScriptEngine.Tests

@@ -3,7 +3,7 @@ using torneTec.BusNavigator.Automation;
 using torneTec.BusNavigator.Automation.Internal;
 using torneTec.BusNavigator.Internal;
 
-namespace BusNavigatorScriptEngine.Tests
+namespace Example
 {
     // The host application's objects in their plainest form.
     public class Settings : IBnBusNavigatorScriptEngineSettings
