@@ -290,8 +290,8 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
             processCaller.arguments = fileParam;
             processCaller.StdErrReceived += new DataReceivedHandler(writeErrorStreamInfo);
             processCaller.StdOutReceived += new DataReceivedHandler(writeStreamInfo);
-            // Returns true as soon as the process is started. The mat path and message count
-            // arrive later, from writeStreamInfo.
+            // Returns once the process has exited and its lines have been handled, so the mat path
+            // and message count from writeStreamInfo are set.
             processCaller.Start();
 
             return true;

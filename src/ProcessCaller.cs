@@ -93,12 +93,14 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
         {
 
             StartProcess();
-            // Polls HasExited every SleepTime milliseconds (100 by default). Output lines arrive
-            // on a separate thread while this loop sleeps.
+            // Polls HasExited every SleepTime milliseconds (100 by default), then waits until the
+            // redirected output and error have been read to their end, so every line has been
+            // handled when DoWork returns.
             while (!process.HasExited)
             {
                 Thread.Sleep(SleepTime);
             }
+            process.WaitForExit();
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Threading;
 using torneTec.BusNavigator.BusNavigatorScriptEngine;
 using Xunit;
 
@@ -18,8 +17,6 @@ namespace BusNavigatorScriptEngine.Tests
 
             caller.Start();
 
-            // Lines are read on other threads and may still arrive after the process has exited.
-            Assert.True(SpinWait.SpinUntil(() => output.Count > 0 && errors.Count > 0, 5000));
             Assert.Equal(new[] { "out" }, output);
             Assert.Equal(new[] { "err" }, errors);
         }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using RealTimeTestManagerServer;
 using torneTec.BusNavigator.BusNavigatorScriptEngine;
 using torneTec.BusNavigator.Internal;
@@ -62,7 +63,9 @@ namespace BusNavigatorScriptEngine.Tests
 
             Assert.True(m_Engine.AddReplayClient(replay));
             Assert.Equal(File.ReadAllLines(replay.FilePath).Skip(2), File.ReadAllLines(MatBeside(replay)));
-            Assert.Single(OnBoard(m_BoardName));
+            string[] parameters = Encoding.UTF8.GetString(OnBoard(m_BoardName).Single().Parameters).Split(';');
+            Assert.Equal("2", parameters[0]);
+            Assert.Equal(MatBeside(replay), parameters[1]);
 
             Replay(replay, true);
             Assert.True(replay.IsReplayRunning);

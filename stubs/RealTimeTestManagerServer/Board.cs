@@ -59,7 +59,7 @@ namespace RealTimeTestManagerServer
         public IRTSequence Create(string SequenceFile, byte[] Parameters, RTTMSequenceChannel Channel, int ExecutionMode, int Priority, string ErrorMessage)
         {
             m_Created++;
-            Sequence sequence = new Sequence(this, Path.GetFileNameWithoutExtension(SequenceFile) + "_" + m_Created);
+            Sequence sequence = new Sequence(this, Path.GetFileNameWithoutExtension(SequenceFile) + "_" + m_Created, Parameters);
             m_Sequences.Add(sequence);
             return sequence;
         }
@@ -139,16 +139,26 @@ namespace RealTimeTestManagerServer
     {
         private readonly Sequences m_Sequences;
         private readonly string m_Name;
+        private readonly byte[] m_Parameters;
 
-        internal Sequence(Sequences Sequences, string Name)
+        internal Sequence(Sequences Sequences, string Name, byte[] Parameters)
         {
             m_Sequences = Sequences;
             m_Name = Name;
+            m_Parameters = Parameters;
         }
 
         public string Name
         {
             get { return m_Name; }
+        }
+
+        /// <summary>
+        /// The parameter bytes the sequence was created with, as the board holds them.
+        /// </summary>
+        public byte[] Parameters
+        {
+            get { return m_Parameters; }
         }
 
         public void Run(object Arguments)
