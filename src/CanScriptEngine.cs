@@ -145,7 +145,7 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
                                     if (!alreadyAssignedToRTTEvents)
                                     {
                                         retValue = rttSequenceEventHandler.Connect(realtimeBoard.Sequences);
-                                        alreadyAssignedToRTTEvents = true;
+                                        alreadyAssignedToRTTEvents = retValue;
                                     }
                                     else
                                     {
@@ -179,6 +179,7 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
                         }
                         else
                         {
+                            RemoveCanReplayRecorder(controllerName);
                             ErrorHandler.AddToLogView(Convert.ToInt32(CommonError.Script_BoardNotAvailable), Severity.Fatal, null);
                         }
                     }
@@ -254,8 +255,7 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
 
         /// <summary>
         /// Returns an existing recorder for the controller, or creates, initialises and registers a
-        /// new one. A new recorder is added to the map even when Initialize returns false, so a
-        /// later call finds it and returns true.
+        /// new one. A new recorder is added to the map only when Initialize succeeds.
         /// </summary>
         private bool FindReplayRecorder(string controllerName, out CanReplayRecorder replayRecorder)
         {
@@ -280,7 +280,10 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
                     // have succeeded first. With a null server it returns false.
                     retValue = replayRecorder.Initialize(realTimeTestManagerServer, GetModelSampleRate());
 
-                    canReplayRecorderMap.Add(controllerName, replayRecorder);
+                    if (retValue)
+                    {
+                        canReplayRecorderMap.Add(controllerName, replayRecorder);
+                    }
                 }
             }
             catch (Exception)
@@ -324,9 +327,8 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
         // 
         public bool CreateRTTManager()
         {
-            // Returns true without doing anything when the server already exists or neither the
-            // ProgID nor the managed type of that name in the assembly RealTimeTestManagerServer is
-            // found. Only a version check that fails, or an exception, gives false.
+            // Returns true without doing anything when the server already exists. A server that is
+            // not found, a version check that fails, or an exception gives false.
             bool retValue = true;
 
             if (realTimeTestManagerServer == null)
@@ -346,6 +348,7 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
 
                         if (!retValue) 
                         {
+                            realTimeTestManagerServer = null;
                             ErrorHandler.AddToLogView(Convert.ToInt32(CommonError.Script_RttNotSupported), Severity.Fatal, null);
                         }
                         else
@@ -364,7 +367,7 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
                 }
             }
 
-            return retValue;
+            return retValue && (realTimeTestManagerServer != null);
         }
 
 
@@ -376,16 +379,14 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
         private bool CheckRTTVersion(string realtimeMangerVersion)
         {
             replayPossible = true;
-            // The version string has its dots removed and is compared as a number. For example,
-            // "1.8" becomes 18, which passes, and "1.6" becomes 16, which fails. A string such as
-            // "1.10" becomes 110.
-            int requiredRttVersion = 17;
+            // The version string is compared part by part. For example, "1.8" and "1.10" pass,
+            // and "1.6" and "1.6.5" fail.
+            Version requiredRttVersion = new Version(1, 7);
 
             string rttMan_Version1 = realtimeMangerVersion;
-            rttMan_Version1 = rttMan_Version1.Replace(".", "");
-            // Convert.ToInt16 throws on text that is not numeric or too large. CreateRTTManager
-            // catches that and treats it as an init failure.
-            int rttManagerVersion = Convert.ToInt16(rttMan_Version1);
+            // new Version throws on text that is not a version. CreateRTTManager catches that and
+            // treats it as an init failure.
+            Version rttManagerVersion = new Version(rttMan_Version1);
 
             if (rttManagerVersion < requiredRttVersion)
             {
@@ -526,7 +527,7 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
                 {
                     CanReplayRecorder replayRecorder = null;
 
-                    if (FindReplayRecorder(controllerName, out replayRecorder))
+                    if (canReplayRecorderMap.TryGetValue(controllerName, out replayRecorder))
                     {
                         // Unlike PrepareForReplay, the board found here is only checked and not
                         // stored. Its COM reference is not released.
@@ -547,15 +548,16 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
 
         public bool StopCanReplay(string controllerName)
         {
+            bool retValue = false;
             try
             {
                 if (replayPossible)
                 {
                     CanReplayRecorder replayRecorder = null;
 
-                    if (FindReplayRecorder(controllerName, out replayRecorder))
+                    if (canReplayRecorderMap.TryGetValue(controllerName, out replayRecorder))
                     {
-                        replayRecorder.StopCanReplay(false);
+                        retValue = replayRecorder.StopCanReplay(false);
                     }
                 }
             }
@@ -563,8 +565,7 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
             {
             }
 
-            // Always returns true, whatever the outcome.
-            return true;
+            return retValue;
         }
 
         //////////////////////////////////////////////////////////////////////////////////////////

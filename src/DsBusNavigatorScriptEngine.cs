@@ -403,10 +403,9 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
                             }
                             if (newReplayObject != null)
                             {
-                                // Disposes only objects that reported an error and did not parse.
-                                // An object with E_NOERROR that failed to parse is neither added
-                                // nor disposed here.
-                                if ((retStatus != ScriptEngineInternalError.E_NOERROR) && (!newReplayObject.FileParsedSuccessfully))
+                                // Disposes every object that did not parse, as it is not kept in
+                                // the list.
+                                if (!newReplayObject.FileParsedSuccessfully)
                                 {
                                     newReplayObject.Dispose();
                                 }
@@ -551,6 +550,14 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
                 // stops. The update type is not consulted on this path.
                 if (tempReplayObject.m_ReplayIsRunning)
                 {
+                    // A replacement staged by an earlier update is dropped before the new one is
+                    // built, so it neither stays orphaned nor removes the new one's MAT file.
+                    ReplayObject stagedReplayObject = m_lstReplayObjectUpdated.Find(tempStagedObject => tempStagedObject.ID == tempReplayObject.UpdatedObjectID);
+                    if (stagedReplayObject != null)
+                    {
+                        m_lstReplayObjectUpdated.Remove(stagedReplayObject);
+                        stagedReplayObject.Dispose();
+                    }
                     ushort newReplayClientID = ReplayClientID++;
 
                     ScriptEngineInternalError retStatus = ScriptEngineInternalError.E_NOERROR;

@@ -85,8 +85,9 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
             }
 
             // DoWork runs on the caller's thread, so Start only returns after the process has
-            // exited.
+            // exited; the instance can then be started again.
             DoWork();
+            isRunning = false;
         }
 
         public void DoWork()
@@ -101,6 +102,7 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
                 Thread.Sleep(SleepTime);
             }
             process.WaitForExit();
+            process.Dispose();
         }
 
         /// <summary>

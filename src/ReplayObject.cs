@@ -99,10 +99,10 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
 
             m_InternalError = ScriptEngineInternalError.E_NOERROR;
 
-            // Throws if FilePath is null, before ParseReplayFile could skip an empty path.
-            m_InternalFilePath = Path.GetDirectoryName(m_ReplayInfo.FilePath.Trim());
+            // A null or empty FilePath leaves both paths empty; ParseReplayFile then skips it.
+            m_InternalFilePath = Path.GetDirectoryName(m_ReplayInfo.FilePath?.Trim());
 
-            m_ThisCSVASCFilePath = System.IO.Path.GetFullPath(m_ReplayInfo.FilePath);
+            m_ThisCSVASCFilePath = String.IsNullOrEmpty(m_ReplayInfo.FilePath) ? String.Empty : System.IO.Path.GetFullPath(m_ReplayInfo.FilePath);
             // File type comes from the extension only, case-insensitive; anything else is
             // E_invalid and is handled as ASC in PreStartReplay.
             if (m_ThisCSVASCFilePath.EndsWith(FILEEXT_ASC, true, CultureInfo.InvariantCulture))
@@ -146,8 +146,9 @@ namespace torneTec.BusNavigator.BusNavigatorScriptEngine
             // UnRegister CSM from script engine
             m_canScriptEngine.RemoveCanReplayRecorder(Convert.ToString(m_ReplayObjectID));
 
-            // A MAT source is the user's own file and is never deleted.
-            if (m_CurrentFileType != LogFileType.E_mat)
+            // A MAT source is the user's own file and is never deleted; without a file there is
+            // nothing to delete.
+            if ((m_CurrentFileType != LogFileType.E_mat) && (m_ThisCSVASCFilePath.Length != 0))
             {
                 // Assumes a three-letter extension: "C:\log\run.csv" becomes "C:\log\run.mat".
                 string matFilePath = m_ThisCSVASCFilePath.Remove(m_ThisCSVASCFilePath.Length - 4) + "." + FILEEXT_MAT;

@@ -16,9 +16,10 @@ namespace BusNavigatorScriptEngine.Tests
             caller.StdErrReceived += (sender, line) => { lock (errors) errors.Add(line.Data); };
 
             caller.Start();
+            caller.Start();
 
-            Assert.Equal(new[] { "out" }, output);
-            Assert.Equal(new[] { "err" }, errors);
+            Assert.Equal(new[] { "out", "out" }, output);
+            Assert.Equal(new[] { "err", "err" }, errors);
         }
     }
 }

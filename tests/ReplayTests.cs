@@ -137,6 +137,18 @@ namespace BusNavigatorScriptEngine.Tests
         }
 
         [Fact]
+        public void StartOrStopOfAControllerThatWasNotPreparedAddsNoRecorder()
+        {
+            CanScriptEngine engine = new CanScriptEngine();
+            Assert.True(engine.PrepareForReplay(m_BoardName, "0", "BusSystems/CAN/1", null, Log("log.mat", "matrix").FilePath, 12));
+
+            Assert.False(engine.StartCanReplay("1", m_BoardName, 1));
+            Assert.Equal(1, engine.GetActiveRecorder());
+            engine.StopCanReplay("1");
+            Assert.Equal(1, engine.GetActiveRecorder());
+        }
+
+        [Fact]
         public void BoardEndingOrPausingAReplayIsNotRestarted()
         {
             m_Engine.SetBoard(m_BoardName);
